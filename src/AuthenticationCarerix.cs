@@ -114,8 +114,8 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                         fireLog(DatasourceLogLevel.Info, String.Format("Response from json API: {0}", returnedJsonData));
                         // The converted document nests records under "array" and then the resource
                         // name. A single record becomes an object rather than an array, and an
-                        // empty list may give null.
-                        JToken jToken = JToken.Parse(returnedJsonData)["array"][endpointApiRequest];
+                        // empty list gives null.
+                        JToken jToken = JToken.Parse(returnedJsonData).SelectToken("array." + endpointApiRequest);
                         stopWatchRequest2.Stop();
                         stopWatchRequest2.Reset();
                         // A success resets the consecutive error count, but the total error count

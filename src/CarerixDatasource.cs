@@ -35,6 +35,10 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             {
                 return Endpoints.Select((e) => e.Name).ToArray();
             }
+            if (infoResource == CarerixGetInfoResource.AuthenticationHeader)
+            {
+                return settings.AuthenticationHeader;
+            }
  
             return "Unknown GetInfo request.";
         }
@@ -93,8 +97,8 @@ namespace BravaLor.Datasources.Carerix.RUS2015
 
         protected override JToken GetApiData(string endPointApiRequest, int startIndex, int maxResultsDatasourceSpecific, string authenticationHeader)
         {
-            // A fresh instance per page means the retry counters restart for each page.
-            authenticationCarerix = new AuthenticationCarerix();
+            // One instance serves the whole run, so that its total error count spans it.
+            authenticationCarerix = authenticationCarerix ?? new AuthenticationCarerix();
             return authenticationCarerix.GetApiDataBuilder(endPointApiRequest, startIndex, maxResultsDatasourceSpecific, authenticationHeader);
            
         }
@@ -104,6 +108,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             // Dispatch uses the endpoint Name, so these case labels must match the names given in
             // addEndpoints.
             string typeOfEndpoint = endpointEnumerator.Current.Name;
+            int recordsBefore = filledPhoneRecords.Count;
 
             switch (typeOfEndpoint)
             {
@@ -201,9 +206,8 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 break;
             }
 
-            // This adds the whole buffer size, including entries left from earlier calls, so it
-            // overcounts rather than counting new entries only.
-            totalRecordsAdded = totalRecordsAdded + filledPhoneRecords.Count;
+            // Counts only the entries this call added, not those left in the buffer from earlier calls.
+            totalRecordsAdded = totalRecordsAdded + filledPhoneRecords.Count - recordsBefore;
             return filledPhoneRecords;
         }
 
@@ -217,7 +221,8 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 JToken number = phoneNumber;
                 JToken label = phoneLabel;
 
-                JToken firstName = contact["firstName"];
+                // A company's single name field stands where a person's first name does.
+                JToken firstName = contact["firstName"] ?? contact["name"];
                 JToken lastName = contact["lastName"];
 
                 if (id != null)
@@ -249,8 +254,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
 
                 }
 
-                // Companies have neither name field, so DisplayName stays null for them. When only
-                // one part exists, that part is used.
+                // When only one part exists, that part is used, so a company's DisplayName is its name.
                 if (firstName != null && lastName != null)
                 {
                     DisplayName = firstName.Value<string>() + " " + lastName.Value<string>();

@@ -108,7 +108,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
         /// </summary>
         protected override void DatasourcePrepareForPreview(int PreviewSize)
         {
-            throw new NotImplementedException();
+            DatasourcePrepareForRead();
         }
 
         /// <summary>
@@ -248,8 +248,11 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             while (endpointData.Count < requestSizeDatasourceSpecific && !finishedDownloading)
             {
                 JToken token = GetApiData(endpoint.ApiRequest, startIndex, requestSizeDatasourceSpecific, settings.AuthenticationHeader);
-                // A non-array answer, such as null or a lone record object, ends downloading for
-                // this endpoint.
+                // A lone record object is a page of one; null ends downloading for this endpoint.
+                if (token != null && token.Type == JTokenType.Object)
+                {
+                    token = new JArray(token);
+                }
                 if (token != null && token.Type == JTokenType.Array)
                 {
                     IEnumerable<JToken> data = (IEnumerable<JToken>)token;
