@@ -227,17 +227,17 @@ namespace BravaLor.Datasources.Carerix.RUS2015
 
                 if (id != null)
                 {
-                    Identifier = ((IEnumerable<JToken>)id).Value<string>();
+                    Identifier = id.Value<string>();
                 }
 
                 if (number != null)
                 {
-                    PhoneNumber = ((IEnumerable<JToken>)number).Value<string>();
+                    PhoneNumber = number.Value<string>();
                 }
 
                 if (label != null)
                 {
-                    PhoneLabel = ((IEnumerable<JToken>)label).Value<string>();
+                    PhoneLabel = label.Value<string>();
                 }
 
                 //The url for a user-record differs from the url for a company/employee-record

@@ -255,7 +255,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 }
                 if (token != null && token.Type == JTokenType.Array)
                 {
-                    IEnumerable<JToken> data = (IEnumerable<JToken>)token;
+                    IEnumerable<JToken> data = token;
                     totalRecordsCounted += data.Count();
                     endpointData.AddRange(data);
                     if (data.Count() < requestSizeDatasourceSpecific)
