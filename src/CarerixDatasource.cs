@@ -218,8 +218,6 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 // "@id" is the XML id attribute, which keeps this prefix after the JSON
                 // conversion.
                 JToken id = contact["@id"];
-                JToken number = phoneNumber;
-                JToken label = phoneLabel;
 
                 // A company's single name field stands where a person's first name does.
                 JToken firstName = contact["firstName"] ?? contact["name"];
@@ -230,14 +228,14 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                     Identifier = id.Value<string>();
                 }
 
-                if (number != null)
+                if (phoneNumber != null)
                 {
-                    PhoneNumber = number.Value<string>();
+                    PhoneNumber = phoneNumber.Value<string>();
                 }
 
-                if (label != null)
+                if (phoneLabel != null)
                 {
-                    PhoneLabel = label.Value<string>();
+                    PhoneLabel = phoneLabel;
                 }
 
                 //The url for a user-record differs from the url for a company/employee-record
