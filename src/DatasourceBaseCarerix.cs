@@ -204,13 +204,13 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 stopWatchProcessRequest.Reset();
             }
 
-            int totalRecords = filledPhoneRecords.Count;
+            int bufferedRecords = filledPhoneRecords.Count;
             int recordsToReturn = requestSizeDatasourceBase;
             // Signals completion only on the last call, after the final partial or empty batch has
             // been returned.
-            if (totalRecords <= requestSizeDatasourceBase)
+            if (bufferedRecords <= requestSizeDatasourceBase)
             {
-                recordsToReturn = totalRecords;
+                recordsToReturn = bufferedRecords;
                 if (endpointsDone)
                 {
                     FinishedReading = true;
@@ -280,13 +280,13 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 Thread.Sleep(500);
             }
 
-            int totalRecords = endpointData.Count;
+            int bufferedRecords = endpointData.Count;
             int recordsToReturn = requestSizeDatasourceBase;
             // The endpoint counts as finished only when downloading has stopped and the buffer
             // fits in this return.
-            if (totalRecords <= requestSizeDatasourceBase)
+            if (bufferedRecords <= requestSizeDatasourceBase)
             {
-                recordsToReturn = totalRecords;
+                recordsToReturn = bufferedRecords;
                 if (finishedDownloading)
                 {
                     finishedReadingEndpoint = true;
